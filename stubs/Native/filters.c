@@ -195,26 +195,25 @@ int f_USM(unsigned char *src, int width, int height, int stride, int radius, int
     return 0;
 }
 
+/* Minimum over the 2r+1 neighbours along each of lines lines of len values, elem apart, the lines line apart. */
+static void min_pass(const float *in, float *out, int lines, int len, int line, int elem, int r)
+{
+    for (int l = 0; l < lines; l++)
+        for (int i = 0; i < len; i++)
+        {
+            float m = in[l * line + i * elem];
+            for (int j = i - r < 0 ? 0 : i - r; j <= i + r && j < len; j++)
+                m = fminf(m, in[l * line + j * elem]);
+            out[l * line + i * elem] = m;
+        }
+}
+
 /* Minimum over the (2r+1)x(2r+1) window, one direction at a time. */
 static void min_filter(float *v, int w, int h, int r)
 {
     float *t = malloc((size_t)w * h * sizeof(float));
-    for (int y = 0; y < h; y++)
-        for (int x = 0; x < w; x++)
-        {
-            float m = v[y * w + x];
-            for (int i = x - r < 0 ? 0 : x - r; i <= x + r && i < w; i++)
-                m = fminf(m, v[y * w + i]);
-            t[y * w + x] = m;
-        }
-    for (int y = 0; y < h; y++)
-        for (int x = 0; x < w; x++)
-        {
-            float m = t[y * w + x];
-            for (int j = y - r < 0 ? 0 : y - r; j <= y + r && j < h; j++)
-                m = fminf(m, t[j * w + x]);
-            v[y * w + x] = m;
-        }
+    min_pass(v, t, h, w, w, 1, r);
+    min_pass(t, v, w, h, 1, w, r);
     free(t);
 }
 
