@@ -5,7 +5,6 @@
  * each of those names. The f_ functions work in place on 32bpp B,G,R,A rows, alpha kept. */
 #include <math.h>
 #include <stdlib.h>
-#include <string.h>
 
 static unsigned char clamp255(float v)
 {
