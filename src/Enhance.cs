@@ -237,6 +237,7 @@ namespace LibHelper
             dest.UnlockBits(ex_datab);
 
             IntPtr hBitmap = dest.GetHbitmap();
+            dest.Dispose();
             Bitmap res = Bitmap.FromHbitmap(hBitmap);//用内存里面的图片
             DeleteObject(hBitmap);
             return res;
