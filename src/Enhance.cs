@@ -222,17 +222,16 @@ namespace LibHelper
         /// <returns>返回去雾后的图像</returns>
         public static unsafe Bitmap HazeRemovalFunction(Bitmap src, int size, int guideradius, int atom, int strength)
         {
-            Bitmap origin = src;
             Bitmap dest = (Bitmap)src.Clone();
 
-            BitmapData ex_dataa = origin.LockBits(new Rectangle(0, 0, origin.Width, origin.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+            BitmapData ex_dataa = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
             BitmapData ex_datab = dest.LockBits(new Rectangle(0, 0, dest.Width, dest.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            HazeRemovalUseDarkChannelPrior(ex_dataa.Scan0.ToPointer(), ex_datab.Scan0.ToPointer(), ex_dataa.Width, ex_dataa.Height, ex_dataa.Stride, size, guideradius, atom, (float)strength * 0.01f, 0.01f, 0.1f);
+            HazeRemovalUseDarkChannelPrior(ex_dataa.Scan0.ToPointer(), ex_datab.Scan0.ToPointer(), ex_dataa.Width, ex_dataa.Height, ex_dataa.Stride, size, guideradius, atom, strength * 0.01f, 0.01f, 0.1f);
             sw.Stop();
-            origin.UnlockBits(ex_dataa);
+            src.UnlockBits(ex_dataa);
             dest.UnlockBits(ex_datab);
 
             IntPtr hBitmap = dest.GetHbitmap();
