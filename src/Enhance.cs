@@ -224,15 +224,15 @@ namespace LibHelper
         {
             Bitmap dest = (Bitmap)src.Clone();
 
-            BitmapData ex_dataa = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-            BitmapData ex_datab = dest.LockBits(new Rectangle(0, 0, dest.Width, dest.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+            BitmapData srcData = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+            BitmapData destData = dest.LockBits(new Rectangle(0, 0, dest.Width, dest.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            HazeRemovalUseDarkChannelPrior(ex_dataa.Scan0.ToPointer(), ex_datab.Scan0.ToPointer(), ex_dataa.Width, ex_dataa.Height, ex_dataa.Stride, size, guideradius, atom, strength * 0.01f, 0.01f, 0.1f);
+            HazeRemovalUseDarkChannelPrior(srcData.Scan0.ToPointer(), destData.Scan0.ToPointer(), srcData.Width, srcData.Height, srcData.Stride, size, guideradius, atom, strength * 0.01f, 0.01f, 0.1f);
             sw.Stop();
-            src.UnlockBits(ex_dataa);
-            dest.UnlockBits(ex_datab);
+            src.UnlockBits(srcData);
+            dest.UnlockBits(destData);
 
             IntPtr hBitmap = dest.GetHbitmap();
             dest.Dispose();
